@@ -127,7 +127,7 @@ public class Terminal : NetworkBehaviour
     {
         currentNode = node;
         screenText.text = node.clearPreviousText ? node.displayText : screenText.text + node.displayText;
-        Console.WriteLine(node.displayText);
+        Console.WriteLine(node.displayText.Trim() + "\n");
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
