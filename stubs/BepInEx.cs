@@ -13,13 +13,11 @@ namespace BepInEx
     {
         public readonly string GUID;
         public readonly string Name;
-        public readonly Version Version;
 
         public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = new Version(Version);
         }
     }
 

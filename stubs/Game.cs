@@ -154,7 +154,7 @@ public class HUDManager : NetworkBehaviour
 {
     public static HUDManager Instance;
 
-    public void AddTextToChatOnServer(string chatMessage, int playerId = -1)
+    public void AddTextToChatOnServer(string chatMessage)
     {
         Console.WriteLine("[chat] " + chatMessage);
     }

@@ -9,7 +9,7 @@ using Unity.Collections;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Temp, Persistent }
+    public enum Allocator { Temp }
 }
 
 namespace Unity.Netcode

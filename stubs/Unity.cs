@@ -85,9 +85,7 @@ namespace UnityEngine
         public Vector3 position;
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 
     public class ScriptableObject : Object
     {
