@@ -244,10 +244,9 @@ namespace OrbitalPawnshop
             // Enumerable.Sum is checked: a total past int.MaxValue throws, and OnRequest turns
             // that into a generic error reply.
             int value = toSell.Sum(g => g.scrapValue);
-            int payout = PayoutFor(value, settings.PayoutPercent);
 
             // Remove the items first, then pay out — so a failure can never leave the crew richer *and* holding the goods.
-            foreach (var g in toSell)
+            foreach (var g in toSell.ToArray())
             {
                 try
                 {
@@ -256,8 +255,12 @@ namespace OrbitalPawnshop
                 catch (Exception ex)
                 {
                     Plugin.Log.LogWarning($"Could not remove {ItemName(g)}: {ex.Message}");
+                    // It stays on the ship, so it is neither sold nor paid for.
+                    toSell.Remove(g);
+                    value -= g.scrapValue;
                 }
             }
+            int payout = PayoutFor(value, settings.PayoutPercent);
 
             // Summed as long, then capped: 2,147,483,000 credits plus a payout of 1,000 stays at
             // int.MaxValue instead of wrapping negative.
