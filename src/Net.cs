@@ -1,5 +1,4 @@
 using System;
-using GameNetcodeStuff;
 using Unity.Collections;
 using Unity.Netcode;
 
