@@ -322,7 +322,7 @@ namespace OrbitalPawnshop
             AwaitingResult = false;
 
             Terminal terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
-            GameNetcodeStuff.PlayerControllerB me = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+            PlayerControllerB me = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
             // The terminal screen is only redrawn while the local player is actually using it.
             if (terminal != null && me != null && me.inTerminalMenu)
             {
